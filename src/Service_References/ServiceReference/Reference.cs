@@ -15,6 +15,7 @@ namespace KNmCsmamBD.ServiceReference {
         [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmCsmamWCF/AS_DataRequest", ReplyAction="http://kactus/IKNmCsmamWCF/AS_DataRequestResponse")]
         object AS_DataRequest(string ProviderName, object[] Data);
         
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
         [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmCsmamWCF/AS_GetProviderNames", ReplyAction="http://kactus/IKNmCsmamWCF/AS_GetProviderNamesResponse")]
         object AS_GetProviderNames();
         
