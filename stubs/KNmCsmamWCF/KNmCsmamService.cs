@@ -18,36 +18,6 @@ namespace KNmCsmamWCF
             this.servidor = servidor;
         }
 
-        internal object[] Ejecutar(string sql, object[] valores, out int cambios)
-        {
-            lock (servidor.db)
-            {
-                using (SqliteCommand cmd = servidor.db.CreateCommand())
-                {
-                    cmd.CommandText = sql;
-                    for (int i = 0; i < valores.Length; i++)
-                    {
-                        cmd.Parameters.AddWithValue("$" + (i + 1), valores[i] ?? DBNull.Value);
-                    }
-                    List<object> filas = new List<object>();
-                    using (SqliteDataReader reader = cmd.ExecuteReader())
-                    {
-                        do
-                        {
-                            while (reader.Read())
-                            {
-                                object[] fila = new object[reader.FieldCount];
-                                reader.GetValues(fila);
-                                filas.Add(fila.Select(v => v is DBNull ? null : v).ToArray());
-                            }
-                        } while (reader.NextResult());
-                        cambios = reader.RecordsAffected;
-                    }
-                    return filas.ToArray();
-                }
-            }
-        }
-
         void Sesion()
         {
             if (usuario == null) throw new InvalidOperationException("Sesión no iniciada");
@@ -56,7 +26,7 @@ namespace KNmCsmamWCF
         object[] Consulta(string sql, params object[] valores)
         {
             Sesion();
-            return Ejecutar(sql, valores, out _);
+            return servidor.Ejecutar(sql, valores, out _);
         }
 
         string Tabla(string ProviderName)
@@ -64,11 +34,21 @@ namespace KNmCsmamWCF
             return "\"" + ProviderName.Replace("\"", "\"\"") + "\"";
         }
 
-        string PrimeraColumna(string ProviderName)
+        object[] Columna(string sql, params object[] valores)
         {
-            object[] columnas = Consulta("select name from pragma_table_info($1)", ProviderName);
+            return Consulta(sql, valores).Select(f => ((object[])f)[0]).ToArray();
+        }
+
+        object[] Columnas(string ProviderName)
+        {
+            return Columna("select name from pragma_table_info($1)", ProviderName);
+        }
+
+        string SelectPorPrimeraColumna(string ProviderName)
+        {
+            object[] columnas = Columnas(ProviderName);
             if (columnas.Length == 0) throw new InvalidOperationException("no such table: " + ProviderName);
-            return Tabla((string)((object[])columnas[0])[0]);
+            return "select * from " + Tabla(ProviderName) + " where " + Tabla((string)columnas[0]) + " = $1";
         }
 
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
@@ -100,30 +80,30 @@ namespace KNmCsmamWCF
 
         public object AS_DataRequest(string ProviderName, object[] Data)
         {
-            string sql = "select * from " + Tabla(ProviderName) + " where " + PrimeraColumna(ProviderName) + " = $1";
+            string sql = SelectPorPrimeraColumna(ProviderName);
             return Data.SelectMany(v => Consulta(sql, v)).ToArray();
         }
 
         public object AS_GetProviderNames()
         {
-            return Consulta("select name from sqlite_master where type = 'table' order by name").Select(f => ((object[])f)[0]).ToArray();
+            return Columna("select name from sqlite_master where type = 'table' order by name");
         }
 
         public object AS_GetParams(string ProviderName, ref object OwnerData)
         {
-            return Consulta("select name from pragma_table_info($1)", ProviderName).Select(f => ((object[])f)[0]).ToArray();
+            return Columnas(ProviderName);
         }
 
         public object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData)
         {
-            return Consulta("select * from " + Tabla(ProviderName) + " where " + PrimeraColumna(ProviderName) + " = $1", Row).FirstOrDefault();
+            return Consulta(SelectPorPrimeraColumna(ProviderName), Row).FirstOrDefault();
         }
 
         public void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData)
         {
             Sesion();
             int cambios;
-            Ejecutar(CommandText, Params as object[] ?? (Params == null ? new object[0] : new[] { Params }), out cambios);
+            servidor.Ejecutar(CommandText, Params as object[] ?? (Params == null ? new object[0] : new[] { Params }), out cambios);
             Params = cambios;
         }
 
@@ -182,7 +162,7 @@ namespace KNmCsmamWCF
             try
             {
                 if ((string)pDataIN[0] == "") throw new ArgumentException("Sentencia SQL vacía");
-                pDataOUT = Ejecutar((string)pDataIN[0], pDataIN.Skip(1).ToArray(), out _);
+                pDataOUT = servidor.Ejecutar((string)pDataIN[0], pDataIN.Skip(1).ToArray(), out _);
                 pStError = "";
                 return 0;
             }

@@ -1,6 +1,7 @@
 // Stand-in for the Kactus application server: listens on 127.0.0.1 and speaks what NetTcpBinding(SecurityMode.None) speaks,
 // one session (one KNmCsmamService) per connection, over one in-memory SQLite database.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -20,7 +21,7 @@ namespace KNmCsmamWCF
     {
         public const string Ns = "http://kactus";
         readonly TcpListener listener;
-        internal readonly SqliteConnection db = new SqliteConnection("Data Source=:memory:");
+        readonly SqliteConnection db = new SqliteConnection("Data Source=:memory:");
         internal readonly string usuario;
         internal readonly string clave;
         readonly int idleSeconds;
@@ -33,10 +34,40 @@ namespace KNmCsmamWCF
             this.clave = clave;
             this.idleSeconds = idleSeconds;
             db.Open();
-            new KNmCsmamService(this).Ejecutar("create table PROGRAMAS(codigo, path); create table SALIDAS(empresa, usuario, programa, fecha); create table RMT(id integer primary key, datos)", new object[0], out _);
+            Ejecutar("create table PROGRAMAS(codigo, path); create table SALIDAS(empresa, usuario, programa, fecha); create table RMT(id integer primary key, datos)", new object[0], out _);
             listener = new TcpListener(IPAddress.Loopback, puerto);
             listener.Start();
             new Thread(() => { while (true) { TcpClient c = listener.AcceptTcpClient(); new Thread(() => Sesion(c)) { IsBackground = true }.Start(); } }) { IsBackground = true }.Start();
+        }
+
+        internal object[] Ejecutar(string sql, object[] valores, out int cambios)
+        {
+            lock (db)
+            {
+                using (SqliteCommand cmd = db.CreateCommand())
+                {
+                    cmd.CommandText = sql;
+                    for (int i = 0; i < valores.Length; i++)
+                    {
+                        cmd.Parameters.AddWithValue("$" + (i + 1), valores[i] ?? DBNull.Value);
+                    }
+                    List<object> filas = new List<object>();
+                    using (SqliteDataReader reader = cmd.ExecuteReader())
+                    {
+                        do
+                        {
+                            while (reader.Read())
+                            {
+                                object[] fila = new object[reader.FieldCount];
+                                reader.GetValues(fila);
+                                filas.Add(fila.Select(v => v is DBNull ? null : v).ToArray());
+                            }
+                        } while (reader.NextResult());
+                        cambios = reader.RecordsAffected;
+                    }
+                    return filas.ToArray();
+                }
+            }
         }
 
         static int LeerTamano(Stream s)
