@@ -103,16 +103,7 @@ namespace KNmCsmamBD
             }
             catch (System.TimeoutException tiex)
             {
-                InicializaServer();
-                info = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (info == null)
-                {
-                    return DBNull.Value;
-                }
-                else
-                {
-                    return info;
-                } 
+                throw new COMException(tiex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -554,13 +545,7 @@ namespace KNmCsmamBD
             }
             catch (System.TimeoutException Ex)
             {
-                InicializaServer();
-                object[] pp1 = (object[])pDataIN;
-                object[] prRetorno1;
-                int valor1;
-                valor1 = com.EjecutarSQL(pp1, out prRetorno1, out pStError);
-                pDataOUT = prRetorno1;
-                return valor1; 
+                throw new COMException(Ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

@@ -1,5 +1,7 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using System.Threading;
 using KNmCsmamBD;
 using KNmCsmamWCF;
@@ -32,6 +34,14 @@ public class AppServerClientTests
         string error;
         Assert.Equal(0, client.EjecutarSQL(dataIn, out dataOut, out error));
         return (object[])dataOut;
+    }
+
+    const string Lento = "create trigger LENTO after insert on EMP begin select count(*) from (with recursive c(x) as (select 1 union all select x + 1 from c limit 5000000) select x from c); end";
+
+    // La respuesta tarda más que el tiempo de espera del canal, pero el servidor sí hace el cambio
+    static void EsperaCorta(AppServerClient client)
+    {
+        ((IContextChannel)typeof(AppServerClient).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client)).OperationTimeout = TimeSpan.FromMilliseconds(300);
     }
 
     [Fact]
@@ -88,6 +98,11 @@ public class AppServerClientTests
         object parametros = 0;
         client.AS_Execute("EMP", "delete from EMP where codigo > $1", ref parametros, ref ownerData);
         Assert.Equal(2, parametros);
+
+        Sql(client, Lento);
+        EsperaCorta(client);
+        Assert.Throws<COMException>(() => client.AS_ApplyUpdates("EMP", new object[] { new object[] { 3, "Eva" } }, -1, out errorCount, ref ownerData));
+        Assert.Single(Sql(client, "select * from EMP"));
     }
 
     [Fact]
@@ -99,6 +114,11 @@ public class AppServerClientTests
         string error;
         Assert.Equal(1, client.EjecutarSQL(new object[] { "selec 1" }, out dataOut, out error));
         Assert.Contains("syntax error", error);
+
+        Sql(client, "create table EMP(codigo, nombre); " + Lento);
+        EsperaCorta(client);
+        Assert.Throws<COMException>(() => client.EjecutarSQL(new object[] { "insert into EMP values (1, 'Ana')" }, out dataOut, out error));
+        Assert.Single(Sql(client, "select * from EMP"));
     }
 
     [Fact]
