@@ -9,7 +9,7 @@ namespace KNmCsmamBD
     [Guid ("DF8D22E4-10B5-44C2-B327-27FC69731AF1")]
     public interface IAppServerClient
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string pStServidor, string pStPuerto);
 
         int ProgramLogin(object p_data_in, out object p_data_out, out String p_txtError);
 
@@ -41,8 +41,8 @@ namespace KNmCsmamBD
         object g_data_in;
         object g_data_out;
         string g_Txterror;
-        string g_valueA;
-        string g_valueB;
+        string g_servidor;
+        string g_puerto;
 
 
         public AppServerClient()
@@ -52,18 +52,18 @@ namespace KNmCsmamBD
 
         private void InicializaServer()
         {
-            this.Set_Appserver(g_valueA, g_valueB);
+            this.Set_Appserver(g_servidor, g_puerto);
             if (this.ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new COMException(g_Txterror);
             }
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string pStServidor, string pStPuerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
-            com = new ServiceWrapper<KNmCsmamBD.ServiceReference.IAppServerWcf>(valueA, valueB).Channel;
+            g_servidor = pStServidor;
+            g_puerto = pStPuerto;
+            com = new ServiceWrapper<KNmCsmamBD.ServiceReference.IAppServerWcf>(pStServidor, pStPuerto).Channel;
         }
 
         #region IAppServer Members

@@ -6,10 +6,10 @@ namespace KactusDiscovery
     {
         public T Channel { get; private set; }
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string servidor, string puerto)
         {
             ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
-                new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/KNmCsmamWCF"));
+                new EndpointAddress("net.tcp://" + servidor + ":" + puerto + "/KNmCsmamWCF"));
             Channel = factory.CreateChannel();
         }
     }
