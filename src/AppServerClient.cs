@@ -378,11 +378,9 @@ namespace KNmCsmamBD
 
         public DateTime BuscarFechaServidor()
         {
-            DateTime fecha;
             try
             {
-                fecha = com.BuscarFechaServidor();
-                return fecha;
+                return com.BuscarFechaServidor();
             }
             catch (System.ServiceModel.FaultException Ex)
             {
@@ -465,8 +463,7 @@ namespace KNmCsmamBD
             try
             {
                 Object[] p_pDataIN = (object[])pDataIN;
-                int valor = com.GenerarRMT(p_pDataIN);               
-                return valor;
+                return com.GenerarRMT(p_pDataIN);
 
             }
             catch (System.ServiceModel.FaultException Ex)
@@ -549,7 +546,7 @@ namespace KNmCsmamBD
             }
             catch (Exception ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + ex.Message);;
+                throw new COMException(ex.GetType().FullName + "  " + ex.Message);
             }
 
         }
